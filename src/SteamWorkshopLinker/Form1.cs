@@ -85,7 +85,7 @@ namespace cscomoddb
                 }
                 else if (Directory.Exists(modPath + "/csgo/maps/workshop"))
                 {
-                    if (!File.GetAttributes(modPath + "/csgo/maps/workshop").ToString().Contains("ReparsePoint"))
+                    if (!File.GetAttributes(modPath + "/csgo/maps/workshop").ToString().Contains("ReparsePoint") && Directory.GetFileSystemEntries(modPath + "/csgo/maps/workshop").Length == 0)
                     {
                         Directory.Delete(modPath + "/csgo/maps/workshop");
                     }
@@ -101,7 +101,7 @@ namespace cscomoddb
                 }
                 else if (Directory.Exists(modPath + "/csgo/maps"))
                 {
-                    if (!File.GetAttributes(modPath + "/csgo/maps").ToString().Contains("ReparsePoint"))
+                    if (!File.GetAttributes(modPath + "/csgo/maps").ToString().Contains("ReparsePoint") && Directory.GetFileSystemEntries(modPath + "/csgo/maps").Length == 0)
                     {
                         Directory.Delete(modPath + "/csgo/maps");
                     }

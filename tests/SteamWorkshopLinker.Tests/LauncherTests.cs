@@ -108,6 +108,12 @@ namespace cscomoddb
             Directory.CreateSymbolicLink(workshop, game + "/csgo");
             Start(game, "").StandardOutput.ReadToEnd();
             Assert.Equal(game + "/csgo", Directory.ResolveLinkTarget(workshop, true)?.FullName);
+
+            Directory.Delete(workshop);
+            Directory.CreateDirectory(workshop);
+            File.WriteAllText(workshop + "/de_map.bsp", "");
+            Assert.Equal("srcds -game csco/csgo -steam -language csco\n", Start(game, "").StandardOutput.ReadToEnd());
+            Assert.True(File.Exists(workshop + "/de_map.bsp"));
         }
     }
 }
